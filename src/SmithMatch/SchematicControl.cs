@@ -101,7 +101,7 @@ public class SchematicControl : Control {
     public const double DrawingHeight = 200;
     List<(Rect, int)> Paint(DrawingContext dc) {
         List<(Rect, int)> hits = new();
-        var pen = new Pen(Brushes.Black, 1.5), sel = new Pen(Brushes.DodgerBlue, 2, DashStyle.Dash);
+        Pen pen = new Pen(Brushes.Black, 1.5), sel = new Pen(Brushes.DodgerBlue, 2, DashStyle.Dash);
         double col = 30;
 
         // Load impedance box with Z label, left column down to ground
