@@ -218,8 +218,7 @@ public class MainWindow : Window
                 win.Close();
                 Update();
             }
-            else await Dialogs.Show(win, $"\"{box.Text}\" is not a value above zero, such as 3.3p{e.Unit}.",
-                                    icon: MsgIcon.Error);
+            else await Dialogs.Show(win, $"\"{box.Text}\" is not a value above zero in {e.Unit}.", icon: MsgIcon.Error);
         };
         cancel.Click += (_, _) => win.Close();
         await Dialogs.ShowModal(win, this);
