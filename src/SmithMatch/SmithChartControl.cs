@@ -135,6 +135,7 @@ public class SmithChartControl : Control
     {
         base.OnPointerExited(e);
         tipIndex = -1;
+        CursorGamma = null;
         InvalidateVisual();
     }
 

@@ -66,6 +66,9 @@ public class WindowTests
         var w = Open();
         w.MouseMove(At(w, Rf.Gamma(new Complex(25, 0), 50)));
         Assert.StartsWith("Z = 25 + j0 Ω  |Γ| = 0.333  VSWR 2.00  RL 9.5 dB", w.status.Text);
+        Assert.NotNull(w.chart.CursorGamma);
+        w.MouseMove(w.txtZ0.TranslatePoint(new Point(2, 2), w)!.Value);   // out of the chart
+        Assert.Null(w.chart.CursorGamma);
 
         w.MouseWheel(At(w, 0), new Avalonia.Vector(0, 1));
         Assert.Equal(1.1, w.chart.Zoom, 6);
