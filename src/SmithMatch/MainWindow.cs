@@ -34,8 +34,8 @@ public class MainWindow : Window
         Height = 950;
 
         var bar = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 6, 6, 4) };
-        bar.Children.Add(SweepForm.ev("Z0 [Ω]", 0)); bar.Children.Add(txtZ0);
-        bar.Children.Add(SweepForm.ev("f [Hz]", 12)); bar.Children.Add(txtF);
+        bar.Children.Add(SweepForm.FieldLabel("Z0 [Ω]", 0)); bar.Children.Add(txtZ0);
+        bar.Children.Add(SweepForm.FieldLabel("f [Hz]", 12)); bar.Children.Add(txtF);
         void Add(string label, Action act)
         {
             var b = new Button { Content = label, Margin = new Thickness(8, 0, 0, 0) };

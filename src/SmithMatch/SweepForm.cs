@@ -41,9 +41,9 @@ namespace SmithMatch
             plot = new PlotControl(this);
 
             var bar = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(6, 6, 6, 4) };
-            bar.Children.Add(ev("Start [Hz]", 0)); bar.Children.Add(txtStart);
-            bar.Children.Add(ev("Stop [Hz]", 12)); bar.Children.Add(txtStop);
-            bar.Children.Add(ev("VSWR max", 12)); bar.Children.Add(txtMax);
+            bar.Children.Add(FieldLabel("Start [Hz]", 0)); bar.Children.Add(txtStart);
+            bar.Children.Add(FieldLabel("Stop [Hz]", 12)); bar.Children.Add(txtStop);
+            bar.Children.Add(FieldLabel("VSWR max", 12)); bar.Children.Add(txtMax);
             var btn = new Button { Content = "±20 % around f", Margin = new Thickness(12, 0, 0, 0) };
             btn.Click += (_, _) =>
             {
@@ -107,7 +107,7 @@ namespace SmithMatch
         /// Shared drawing code — used on screen and when printing. mouseX: chart
         /// coordinate for the crosshair readout (-1: no cursor).
         /// </summary>
-        public static void DrawSweep(DrawingContext g, Rect area, double f1, double f2,
+        public static void DrawSweep(DrawingContext dc, Rect area, double f1, double f2,
             double vmax, Func<double, double?> vswrAt, double f0, double mouseX = -1)
         {
             // The margins leave room for the VSWR labels on the left and the frequency labels
@@ -129,25 +129,25 @@ namespace SmithMatch
             // drift in the division and in the repeated adding.
             for (double t = Math.Ceiling(f1 / step - 1e-9) * step; t <= f2 + step * 1e-9; t += step)
             {
-                g.DrawLine(grid, new Point(X(t), r.Top), new Point(X(t), r.Bottom));
+                dc.DrawLine(grid, new Point(X(t), r.Top), new Point(X(t), r.Bottom));
                 var fb = SmithChartControl.Text(AxisFreq(t) + "Hz", 11.3 /* 8 pt */, Brushes.Black, false);
                 // The label is clamped so that it stays inside the area at both ends.
-                g.DrawText(fb, new Point(Math.Min(Math.Max(X(t) - fb.Width / 2, area.Left), area.Right - fb.Width), r.Bottom + 4));
+                dc.DrawText(fb, new Point(Math.Min(Math.Max(X(t) - fb.Width / 2, area.Left), area.Right - fb.Width), r.Bottom + 4));
             }
             // Finer VSWR gridlines are used for small ranges, so that roughly 8 to 12 lines are
             // drawn.
             double vstep = vmax <= 3 ? 0.25 : (vmax <= 6 ? 0.5 : 1);
             for (double v = 1; v <= vmax + 1e-9; v += vstep)
             {
-                g.DrawLine(grid, new Point(r.Left, Y(v)), new Point(r.Right, Y(v)));
-                SmithChartControl.DrawText(g, v.ToString("0.##"), 11.3 /* 8 pt */, Brushes.Black, r.Left - 32, Y(v) - 7, false);
+                dc.DrawLine(grid, new Point(r.Left, Y(v)), new Point(r.Right, Y(v)));
+                SmithChartControl.DrawText(dc, v.ToString("0.##"), 11.3 /* 8 pt */, Brushes.Black, r.Left - 32, Y(v) - 7, false);
             }
-            g.DrawRectangle(null, new Pen(Brushes.Gray, 1), r);
+            dc.DrawRectangle(null, new Pen(Brushes.Gray, 1), r);
             if (vmax > 2)
-                g.DrawLine(new Pen(Brushes.Orange, 1, DashStyle.Dash),
+                dc.DrawLine(new Pen(Brushes.Orange, 1, DashStyle.Dash),
                     new Point(r.Left, Y(2)), new Point(r.Right, Y(2)));     // VSWR = 2
             if (f0 >= f1 && f0 <= f2)
-                g.DrawLine(new Pen(Brushes.Gray, 1, DashStyle.Dot),
+                dc.DrawLine(new Pen(Brushes.Gray, 1, DashStyle.Dot),
                     new Point(X(f0), r.Top), new Point(X(f0), r.Bottom));   // design frequency
 
             // Sample about once per pixel column, giving n + 1 points with both ends included.
@@ -162,7 +162,7 @@ namespace SmithMatch
                 // grid, and no minimum is reported.
                 if (v == null)
                 {
-                    SmithChartControl.DrawText(g, "Add a datapoint first.", 11.3 /* 8 pt */, Brushes.Red, r.Left + 10, r.Top + 10, false);
+                    SmithChartControl.DrawText(dc, "Add a datapoint first.", 11.3 /* 8 pt */, Brushes.Red, r.Left + 10, r.Top + 10, false);
                     return;
                 }
                 if (v < best) { best = (double)v; bestF = ff; }
@@ -171,9 +171,9 @@ namespace SmithMatch
                 pts.Add(new Point(X(ff), Y(double.IsInfinity((double)v) || double.IsNaN((double)v) ? vmax : (double)v)));
             }
             // The clip keeps the 2 px pen from spilling past the frame at the pinned top edge.
-            using (g.PushClip(r))
-                SmithChartControl.Polyline(g, new Pen(Brushes.Blue, 2) { LineJoin = PenLineJoin.Round }, pts);
-            SmithChartControl.DrawText(g, $"Minimum VSWR {best:0.00} at {Eng.FormatFreq(bestF)}Hz",
+            using (dc.PushClip(r))
+                SmithChartControl.Polyline(dc, new Pen(Brushes.Blue, 2) { LineJoin = PenLineJoin.Round }, pts);
+            SmithChartControl.DrawText(dc, $"Minimum VSWR {best:0.00} at {Eng.FormatFreq(bestF)}Hz",
                 11.3 /* 8 pt */, Brushes.Blue, r.Left + 6, r.Top + 4, false);
 
             // crosshair with readout
@@ -184,8 +184,8 @@ namespace SmithMatch
                 // When no value is available under the cursor, the marker falls to the bottom edge
                 // and the readout shows 0.
                 double vmx = vm ?? 0;
-                g.DrawLine(new Pen(Brushes.Black, 1), new Point(mouseX, r.Top), new Point(mouseX, r.Bottom));
-                g.DrawEllipse(Brushes.Red, null, new Point(mouseX, Y(vmx)), 3, 3);
+                dc.DrawLine(new Pen(Brushes.Black, 1), new Point(mouseX, r.Top), new Point(mouseX, r.Bottom));
+                dc.DrawEllipse(Brushes.Red, null, new Point(mouseX, Y(vmx)), 3, 3);
                 var lb = SmithChartControl.Text($"{Eng.FormatFreq(fm)}Hz   VSWR {vmx:0.00}",
                     11.3 /* 8 pt */, Brushes.Black, false);
                 // The label box is at least 150 px wide so that it does not jitter while the text
@@ -193,12 +193,12 @@ namespace SmithMatch
                 double bw = Math.Max(150, lb.Width + 6);
                 double bx = Math.Min(mouseX + 6, r.Right - bw);
                 // The box sits below the minimum-VSWR caption, which occupies r.Top + 4.
-                g.FillRectangle(Brushes.White, new Rect(bx, r.Top + 22, bw, lb.Height + 2));
-                g.DrawText(lb, new Point(bx, r.Top + 22));
+                dc.FillRectangle(Brushes.White, new Rect(bx, r.Top + 22, bw, lb.Height + 2));
+                dc.DrawText(lb, new Point(bx, r.Top + 22));
             }
         }
 
-        internal static TextBlock ev(string t, double left) =>
+        internal static TextBlock FieldLabel(string t, double left) =>
             new TextBlock { Text = t, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(left, 0, 4, 0) };
 
         private class PlotControl : Control
