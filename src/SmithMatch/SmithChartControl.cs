@@ -225,18 +225,18 @@ public class SmithChartControl : Control
         double angle = Math.Atan2(g.Imaginary, g.Real) * 180 / Math.PI;
         var tip = Text(
             (tipMatched ? "With the network\n" : "") +
-            Eng.FormatFreq(f) + "Hz" + "\n" +
+            Eng.FormatFreq(f) + "Hz\n" +
             "Z = " + Rf.FormatZ(z) + "\n" +
-            $"|Γ| = {g.Magnitude:0.000} / {angle:0}°" + "\n" +
+            $"|Γ| = {g.Magnitude:0.000} / {angle:0}°\n" +
             $"RL = {Rf.ReturnLoss(g):0.0} dB   VSWR = {Rf.Vswr(g):0.00}", 12, Brushes.Black);
         // Drawn below-right of the cursor, but kept inside the area.
         double x = p.X + 14, y = p.Y + 12;
         // When the box would run past the right edge it flips to the left of the marker; the same
         // happens at the bottom edge, so the readout stays inside the area.
-        if (x + tip.Width + TipDistance > area.Width) x = p.X - tip.Width - 22;
+        if (x + tip.Width + 10 > area.Width) x = p.X - tip.Width - 22;
         if (y + tip.Height + 8 > area.Height) y = p.Y - tip.Height - 18;
         dc.DrawRectangle(Rgb(255, 255, 225, 240), new Pen(new SolidColorBrush(accent), 1),
-                         new Rect(x - 5, y - 3, tip.Width + TipDistance, tip.Height + 6));
+                         new Rect(x - 5, y - 3, tip.Width + 10, tip.Height + 6));
         dc.DrawText(tip, new Point(x, y));
     }
 
@@ -253,29 +253,29 @@ public class SmithChartControl : Control
         double r = Radius;
         // The grid circles reach far past the unit circle, so they are clipped to the chart disc.
         var clip = new EllipseGeometry(new Rect(c.X - r, c.Y - r, 2 * r, 2 * r));
-        var plain = new Pen(Rgb(255, 232, 232, 255));
-        var heavy = new Pen(Rgb(245, 170, 170, 255), 1);
-        var plain2 = new Pen(Rgb(232, 240, 255, 255));
-        var heavy2 = new Pen(Rgb(165, 200, 245, 255), 1);
+        var plainZ = new Pen(Rgb(255, 232, 232, 255));
+        var heavyZ = new Pen(Rgb(245, 170, 170, 255), 1);
+        var plainY = new Pen(Rgb(232, 240, 255, 255));
+        var heavyY = new Pen(Rgb(165, 200, 245, 255), 1);
         using (dc.PushGeometryClip(clip))
         {
             if (ShowAdmittance)
             {
-                foreach (double g in RMinor) DrawG(dc, plain2, g);
-                foreach (double b in XMinor) DrawB(dc, plain2, b);
-                foreach (double g in RValues) DrawG(dc, heavy2, g);
-                foreach (double b in XValues) DrawB(dc, heavy2, b);
+                foreach (double g in RMinor) DrawG(dc, plainY, g);
+                foreach (double b in XMinor) DrawB(dc, plainY, b);
+                foreach (double g in RValues) DrawG(dc, heavyY, g);
+                foreach (double b in XValues) DrawB(dc, heavyY, b);
             }
             if (ShowImpedance)
             {
-                foreach (double rv in RMinor) DrawR(dc, plain, rv);
+                foreach (double rv in RMinor) DrawR(dc, plainZ, rv);
                 foreach (double x in XMinor)
                 {
-                    DrawX(dc, plain, x);
+                    DrawX(dc, plainZ, x);
                 }
-                foreach (double rv in RValues) DrawR(dc, heavy, rv);
-                foreach (double x in XValues) DrawX(dc, heavy, x);
-                dc.DrawLine(heavy, ToScreen(-1), ToScreen(1)); // 0 and ∞ Ω
+                foreach (double rv in RValues) DrawR(dc, heavyZ, rv);
+                foreach (double x in XValues) DrawX(dc, heavyZ, x);
+                dc.DrawLine(heavyZ, ToScreen(-1), ToScreen(1)); // 0 and ∞ Ω
             }
         }
         dc.DrawEllipse(null, new Pen(Brushes.Black, 2), c, r, r);
@@ -373,21 +373,21 @@ public class SmithChartControl : Control
     /// Conductance circles mirror the resistance circles through the origin, since Γ of an
     /// admittance is the negative of Γ of the same normalised impedance.
     /// </summary>
-    private void DrawG(DrawingContext dc, IPen p, double r) =>
-        Circle(dc, p, -r / (1 + r), 0, 1 / (1 + r));
+    private void DrawG(DrawingContext dc, IPen p, double g) =>
+        Circle(dc, p, -g / (1 + g), 0, 1 / (1 + g));
 
     // Constant-susceptance circles, for +b and −b, both through Γ = −1.
-    private void DrawB(DrawingContext dc, IPen p, double x)
+    private void DrawB(DrawingContext dc, IPen p, double b)
     {
-        Circle(dc, p, -1, 1 / x, 1 / x);
-        Circle(dc, p, -1, -1 / x, 1 / x);
+        Circle(dc, p, -1, 1 / b, 1 / b);
+        Circle(dc, p, -1, -1 / b, 1 / b);
     }
 
     // Labels for the major contours, scaled by Z0 into ohms and siemens.
     private void DrawLabels(DrawingContext dc)
     {
-        IBrush rLabel = Rgb(220, 20, 60, 255), xLabel = Rgb(30, 120, 230, 255);
-        double z = Z0, y = 1 / Z0;
+        IBrush zLabel = Rgb(220, 20, 60, 255), yLabel = Rgb(30, 120, 230, 255);
+        double y = 1 / Z0;
         if (ShowImpedance)
         {
             foreach (double rv in RValues)
@@ -395,7 +395,7 @@ public class SmithChartControl : Control
                 // Labels are placed from normalised values with a reference of 1, then shown
                 // multiplied by Z0 in ohms or by 1/Z0 in siemens.
                 Point p = ToScreen(Rf.Gamma(rv, 1));
-                DrawText(dc, Eng.Format(rv * z), 10.7, rLabel, p.X + 2, p.Y - 14);
+                DrawText(dc, Eng.Format(rv * Z0), 10.7, zLabel, p.X + 2, p.Y - 14);
             }
             foreach (double x in XValues)
             {
@@ -403,7 +403,7 @@ public class SmithChartControl : Control
                 {
                     Complex g = Rf.Gamma(new Complex(0, sign * x), 1);
                     // Pushed a little outside the chart.
-                    DrawTextCentered(dc, Eng.Format(x * z), 10.7, rLabel, ToScreen(g * 1.07));
+                    DrawTextCentered(dc, Eng.Format(x * Z0), 10.7, zLabel, ToScreen(g * 1.07));
                 }
             }
         }
@@ -413,7 +413,7 @@ public class SmithChartControl : Control
             {
                 // The minus sign reflects the point, as for the admittance grid circles.
                 Point p = ToScreen(-Rf.Gamma(g, 1));
-                DrawText(dc, Eng.Format(g * y), 10.7, xLabel, p.X + 2, p.Y + 2);
+                DrawText(dc, Eng.Format(g * y), 10.7, yLabel, p.X + 2, p.Y + 2);
             }
             foreach (double b in XValues)
             {
@@ -422,7 +422,7 @@ public class SmithChartControl : Control
                     Complex g = -Rf.Gamma(new Complex(0, sign * b), 1);
                     // Susceptance labels sit further out than reactance labels, at 1.14 against
                     // 1.07, so the two sets don't overlap at the rim.
-                    DrawTextCentered(dc, Eng.Format(b * y) + "S", 10.7, xLabel, ToScreen(g * 1.14));
+                    DrawTextCentered(dc, Eng.Format(b * y) + "S", 10.7, yLabel, ToScreen(g * 1.14));
                 }
             }
         }
@@ -458,7 +458,7 @@ public class SmithChartControl : Control
     {
         if (Reference.Count < 2) return;
         var blue = Rgb(0, 90, 200, 255);
-        var green = Rgb(230, 120, 0, 255);
+        var orange = Rgb(230, 120, 0, 255);
         var pen = new Pen(blue, 2.5) { LineJoin = PenLineJoin.Round };
         int outside;
         foreach (var run in InsideRuns(ShownReference(), out outside))
@@ -467,9 +467,9 @@ public class SmithChartControl : Control
         int outsideM = 0;
         if (ReferenceMatched.Count > 1)
         {
-            var pen2 = new Pen(green, 2.5) { LineJoin = PenLineJoin.Round };
+            var matchedPen = new Pen(orange, 2.5) { LineJoin = PenLineJoin.Round };
             foreach (var run in InsideRuns(Shown(ReferenceMatched), out outsideM))
-                Polyline(dc, pen2, run);
+                Polyline(dc, matchedPen, run);
         }
         var curve = ShownReference();
         // Both ends take their frequency from Reference, which has the same length and order as
@@ -486,12 +486,13 @@ public class SmithChartControl : Control
         double y = area.Height - 22;
         if (ReferenceMatched.Count > 1)
         {
-            DrawText(dc, "With the network", 12, green, 12, y, true);
+            DrawText(dc, "With the network", 12, orange, 12, y, true);
             y -= 18;
         }
         // Only off-chart reference points are counted here; outsideM from the matched curve isn't
         // reported.
-        string note = outside > 0 ? $"  ({outside} of {Reference.Count} points outside the chart)" : ""; DrawText(dc, "Reference: " + ReferenceName + note, 12, blue, 12, y, true);
+        string note = outside > 0 ? $"  ({outside} of {Reference.Count} points outside the chart)" : "";
+        DrawText(dc, "Reference: " + ReferenceName + note, 12, blue, 12, y, true);
     }
 
     // The component traces, then the numbered junctions between them.
