@@ -107,7 +107,7 @@ public class SchematicControl : Control {
         // Load impedance box with Z label, left column down to ground
         dc.DrawLine(pen, new Point(col, RailY), new Point(col, 60));
         // The box runs from 60 to 100, and the ground lead below it starts at 100.
-        dc.DrawRectangle(null, pen, new Rect(col - 7, 60, 14, RailY));
+        dc.DrawRectangle(null, pen, new Rect(col - 7, 60, 14, 40));
         dc.DrawText(Text("Z", Brushes.Black), new Point(col + 9, 70));
         dc.DrawLine(pen, new Point(col, 100), new Point(col, GndY));
         DrawGround(dc, pen, col);
@@ -130,9 +130,9 @@ public class SchematicControl : Control {
         // Zin node: rail over to the source symbol, which returns to ground; then the ground bus
         double node = col + 10;
         dc.DrawLine(pen, new Point(shunt - Pitch / 2, RailY), new Point(node, RailY));
-        // Pitch serves as a y value here: 72 is the top of the source circle, centred at 84 with
-        // radius 12. Its bottom at 96 is where line 121 starts.
-        dc.DrawLine(pen, new Point(node, RailY), new Point(node, Pitch));
+        // 72 is the top of the source circle, centred at 84 with radius 12. Its bottom at 96 is
+        // where the lead down to ground starts.
+        dc.DrawLine(pen, new Point(node, RailY), new Point(node, 72));
         dc.DrawEllipse(null, pen, new Point(node, 84), 12, 12);
         var tilde = new StreamGeometry();
         using (var g = tilde.Open()) {
@@ -144,7 +144,7 @@ public class SchematicControl : Control {
         dc.DrawLine(pen, new Point(node, 96), new Point(node, GndY));
         DrawGround(dc, pen, node);
         dc.DrawText(Text("Zin", Brushes.Black), new Point(node - 34, 54));
-        dc.DrawText(Text(ZinText, Brushes.DarkBlue), new Point(node - RailY, 142));
+        dc.DrawText(Text(ZinText, Brushes.DarkBlue), new Point(node - 40, 142));
         dc.DrawLine(pen, new Point(firstCol, GndY), new Point(node, GndY));
         return hits;
     }
@@ -219,9 +219,9 @@ public class SchematicControl : Control {
                 if (vertical) {
                     dc.DrawLine(pen, new Point(a.X, a.Y), new Point(a.X, a.Y + mid - gap));
                     dc.DrawLine(pen, new Point(a.X, a.Y + mid + gap), new Point(a.X, b.Y));
-                    // Plates are Pitch/3 (24) long, the same as the ±12 plates in horizontal mode.
-                    dc.DrawLine(pen, new Point(a.X - Pitch / 6, a.Y + mid - gap), new Point(a.X + Pitch / 6, a.Y + mid - gap));
-                    dc.DrawLine(pen, new Point(a.X - Pitch / 6, a.Y + mid + gap), new Point(a.X + Pitch / 6, a.Y + mid + gap));
+                    // Plates are 24 long, the same as in horizontal mode.
+                    dc.DrawLine(pen, new Point(a.X - 12, a.Y + mid - gap), new Point(a.X + 12, a.Y + mid - gap));
+                    dc.DrawLine(pen, new Point(a.X - 12, a.Y + mid + gap), new Point(a.X + 12, a.Y + mid + gap));
                 } else {
                     dc.DrawLine(pen, new Point(a.X, a.Y), new Point(a.X + mid - gap, a.Y));
                     dc.DrawLine(pen, new Point(a.X + mid + gap, a.Y), new Point(b.X, a.Y));
