@@ -276,8 +276,8 @@ public class MainWindow : Window
         Check("Info box", v => o.InfoBox = v);
 
         var action = PrintAction.None;
-        var buttons = new[] { ("Print", PrintAction.Print), ("Export PDF", PrintAction.ExportPdf), ("Cancel", PrintAction.None) }
-            .Select(p => new Button { Content = p.Item1, MinWidth = 80, IsCancel = p.Item2 == PrintAction.None, Tag = p.Item2 }).ToArray();
+        var buttons = new (string Label, PrintAction Action)[] { ("Print", PrintAction.Print), ("Export PDF", PrintAction.ExportPdf), ("Cancel", PrintAction.None) }
+            .Select(p => new Button { Content = p.Label, MinWidth = 80, IsCancel = p.Action == PrintAction.None, Tag = p.Action }).ToArray();
         var win = Small("Print", [.. checks, ButtonBar(buttons)]);
         foreach (var b in buttons)
             b.Click += (_, _) => { action = (PrintAction)b.Tag!; win.Close(); };
@@ -321,10 +321,9 @@ public class MainWindow : Window
 
         public override void Render(DrawingContext dc)
         {
-            var m = owner;
-            m.chart.PaintForPrint(dc, new Rect(57.5, 25, 480, 480), options);
-            m.schematic.PaintForPrint(dc, 40, 520, 110, 515);
-            SweepForm.DrawSweep(dc, new Rect(40, 640, 515, 190), m.f * 0.8, m.f * 1.2, 5, m.VswrAt, m.f);
+            owner.chart.PaintForPrint(dc, new Rect(57.5, 25, 480, 480), options);
+            owner.schematic.PaintForPrint(dc, 40, 520, 110, 515);
+            SweepForm.DrawSweep(dc, new Rect(40, 640, 515, 190), owner.f * 0.8, owner.f * 1.2, 5, owner.VswrAt, owner.f);
         }
     }
 }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SmithMatch.Tests;
 
-// The rules under the jobs: notation, reflection arithmetic, the kits and the file reader.
+// The rules under the window: notation, reflection arithmetic, the kits and the file reader.
 public class RuleTests
 {
     [Fact]

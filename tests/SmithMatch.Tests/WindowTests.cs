@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SmithMatch.Tests;
 
-// The jobs, driven through the main window as a user drives it.
+// What a user does, driven through the main window.
 public class WindowTests
 {
     static MainWindow Open()
